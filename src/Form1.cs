@@ -1274,7 +1274,7 @@ namespace DorriVik
             // pictureBox2
             // 
             this.pictureBox2.BackColor = System.Drawing.Color.Transparent;
-            this.pictureBox2.Image = System.Drawing.Image.FromFile(string.Format(@"{0}\Resource\Closebtn.png", AppDomain.CurrentDomain.SetupInformation.ApplicationBase));
+            this.pictureBox2.Image = System.Drawing.Image.FromFile(Path.Combine(AppDomain.CurrentDomain.SetupInformation.ApplicationBase, "Resource", "Closebtn.png"));
             this.pictureBox2.InitialImage = null;
             this.pictureBox2.Location = new System.Drawing.Point(929, 104);
             this.pictureBox2.Name = "pictureBox2";
@@ -1286,7 +1286,7 @@ namespace DorriVik
             // loadingPictureBox
             // 
             this.loadingPictureBox.BackColor = System.Drawing.Color.Transparent;
-            this.loadingPictureBox.Image = System.Drawing.Image.FromFile(string.Format(@"{0}\Resource\loading.gif", AppDomain.CurrentDomain.SetupInformation.ApplicationBase));
+            this.loadingPictureBox.Image = System.Drawing.Image.FromFile(Path.Combine(AppDomain.CurrentDomain.SetupInformation.ApplicationBase, "Resource", "loading.gif"));
             this.loadingPictureBox.InitialImage = null;
             this.loadingPictureBox.Location = new System.Drawing.Point(929, 104);
             this.loadingPictureBox.Name = "loadingPictureBox";
@@ -1307,7 +1307,7 @@ namespace DorriVik
             // 
             // barFront
             // 
-            this.barFront.BackgroundImage = System.Drawing.Image.FromFile(string.Format(@"{0}\Resource\cube.png", AppDomain.CurrentDomain.SetupInformation.ApplicationBase));
+            this.barFront.BackgroundImage = System.Drawing.Image.FromFile(Path.Combine(AppDomain.CurrentDomain.SetupInformation.ApplicationBase, "Resource", "cube.png"));
             this.barFront.Location = new System.Drawing.Point(176, 591);
             this.barFront.Name = "barFront";
             this.barFront.Size = new System.Drawing.Size(681, 5);
@@ -1393,7 +1393,7 @@ namespace DorriVik
 
             this.pictureBox3 = new PictureBox();
             this.pictureBox3.BackColor = System.Drawing.Color.Transparent;
-            this.pictureBox3.Image = System.Drawing.Image.FromFile(string.Format(@"{0}\Resource\Minbtn.png", AppDomain.CurrentDomain.SetupInformation.ApplicationBase));
+            this.pictureBox3.Image = System.Drawing.Image.FromFile(Path.Combine(AppDomain.CurrentDomain.SetupInformation.ApplicationBase, "Resource", "Minbtn.png"));
             this.pictureBox3.InitialImage = null;
             this.pictureBox2.Location = new System.Drawing.Point(920, 10);
             this.pictureBox3.Location = new System.Drawing.Point(887, 10);

@@ -12,6 +12,22 @@ namespace DorriVik
         public const int FCMsg_SYNCTOKEN = 2;              //发送玩家登陆的token
     }
 
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+    struct FCDATASTRUCT
+    {
+        public uint dwMsgID;
+        public string wszContent;
+        public uint dwData;
+    }
+
+    [StructLayout(LayoutKind.Sequential)]
+    struct COPYDATASTRUCT
+    {
+        public IntPtr dwData;
+        public int cbData;
+        public IntPtr lpData;
+    }
+
     class WinMsgHelper
     {
 
