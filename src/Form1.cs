@@ -1426,7 +1426,6 @@ namespace DorriVik
         void LoginFormClosing(object sender, FormClosingEventArgs e)
         {
             SendWindowsMessage(1, "1");
-            Application.Exit();
             Environment.Exit(0);
         }
         #region ==========================设计器初始化========================
