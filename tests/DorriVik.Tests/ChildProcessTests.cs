@@ -104,6 +104,15 @@ namespace DorriVik.Tests
                 Assert.Equal(new[] { "--auth_key=secret", "--hwndParent=4242", "--platform=wan", "--pos=200", "--uid=5" }, launch.OrderBy(a => a));
                 Assert.Matches("scene=ConnectSuccess&.*&clientType=2", host.Find("scene=ConnectSuccess"));
             }
+
+            using (FakeHost host = FakeHost.Serving(new Dictionary<string, byte[]>()))
+            using (Process child = TestEnv.Start(app + "DorriVik.Tests.exe", "", dir, host, "lobby"))
+            {
+                Assert.True(child.WaitForExit(30000));
+                Assert.Equal(0, child.ExitCode);
+                Assert.Contains("不经过大厅启动，没有启动参数！", TestEnv.Log(app));
+                Assert.Null(host.Find("scene=ConnectSuccess"));
+            }
         }
 
         [Fact]

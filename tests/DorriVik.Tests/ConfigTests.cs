@@ -67,6 +67,12 @@ namespace DorriVik.Tests
             Assert.True(config.GetIsMustUpdate());
             Assert.True(config.GetNeedDownload());
 
+            config.SetValue(config.intranetDonwloadUrl, "http://intranet.example/hsqy-abc.7z");
+            config.SetValue(config.isWhiteList, "abc");
+            Assert.Equal("http://intranet.example/hsqy-abc.7z", config.GetDownloadURL());
+            config.SetValue(config.isWhiteList, "ab");
+            Assert.Equal("http://download.game.example/hsqy/p_3.7z", config.GetDownloadURL());
+
             TestEnv.Configure(TestEnv.AppBase, TestEnv.NewDir(), false);
             Assert.NotNull(ConfigMgr.Instance);
             Assert.False(File.Exists(info));

@@ -57,6 +57,31 @@ namespace DorriVik.Tests
         }
 
         [Fact]
+        public void AnAbortedDownloadRaisesNoEventAndLeavesNoPackage()
+        {
+            string dir = TestEnv.NewDir();
+            TestEnv.Configure(TestEnv.AppBase, dir);
+            using (FakeHost host = new FakeHost((url, range) =>
+            {
+                Thread.Sleep(1000);
+                return FakeHost.Reply(200, new byte[5000]);
+            }))
+            {
+                WebRequest.DefaultWebProxy = host.Proxy;
+                Downloader downloader = new Downloader();
+                int events = 0;
+                downloader.UpdateProgressValue += (sender, e) => events++;
+                downloader.downloadSuccess += (sender, e) => events++;
+                downloader.downloadFailure += (sender, e) => events++;
+                downloader.DownloadAsync("http://download.game.example/hsqy/hsqy_2.7z", dir + "hsqy_2.7z");
+                downloader.Abort();
+                Thread.Sleep(3000);
+                Assert.Equal(0, events);
+                Assert.False(File.Exists(dir + "hsqy_2.7z"));
+            }
+        }
+
+        [Fact]
         public void AMissingFileRaisesFailureWithTheAskedUrl()
         {
             string dir = TestEnv.NewDir();
