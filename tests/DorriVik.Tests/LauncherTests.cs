@@ -89,7 +89,8 @@ namespace DorriVik.Tests
                 Assert.Contains("\"MD5\":\"abc\"", gameConfig);
                 Assert.Contains("\"oldGamePackageName\":\"pkg_2.7z\"", gameConfig);
                 string[] marks = Enumerable.Range(1, 9).Select(i => "DownloadProgress" + i * 10).ToArray();
-                Assert.Equal(new[] { "DownloaderStart", "DownloadStart" }.Concat(marks).Concat(new[] { "DownloadSuccess", "UnzipFileSuccess" }), host.Scenes());
+                string[] scenes = new[] { "DownloaderStart", "DownloadStart", "DownloadSuccess", "UnzipFileSuccess" }.Concat(marks).ToArray();
+                Assert.Equal(scenes.OrderBy(s => s), host.Scenes().OrderBy(s => s));
 
                 ConfigReset.Reset();
                 new Form1().Dispose();

@@ -145,6 +145,7 @@ namespace DorriVik.Tests
             ProcessStartInfo info = new ProcessStartInfo("xdotool", arguments);
             info.UseShellExecute = false;
             info.RedirectStandardOutput = true;
+            info.StandardOutputEncoding = Encoding.UTF8;
             using (Process process = Process.Start(info))
             {
                 string output = process.StandardOutput.ReadToEnd();
