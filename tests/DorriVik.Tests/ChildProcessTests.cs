@@ -13,8 +13,6 @@ namespace DorriVik.Tests
     /// </summary>
     public class ChildProcessTests
     {
-        private static readonly string TestsExe = Path.Combine(TestEnv.AppBase, "DorriVik.Tests.exe");
-
         private static string WaitForWindow(string name)
         {
             for (int i = 0; i < 100; i++)
