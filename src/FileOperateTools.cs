@@ -10,9 +10,8 @@ namespace DorriVik
     {
         public static void WriteInFile(string content, string path)
         {
-            // OpenOrCreate does not truncate. Writing shorter text over a longer file leaves the
-            // old trailing bytes.
-            using (FileStream w = new FileStream(path, FileMode.OpenOrCreate))
+            // Create truncates, so shorter text replaces a longer file whole.
+            using (FileStream w = new FileStream(path, FileMode.Create))
             {
                 w.Write(Encoding.Default.GetBytes(content), 0, Encoding.Default.GetByteCount(content));
             }
@@ -31,6 +30,10 @@ namespace DorriVik
                 int result = 0;
                 int offset = 0;
                 bool lastTime = false;
+                // The decoder keeps a character's bytes that a chunk boundary splits for the next
+                // chunk.
+                Decoder decoder = Encoding.Default.GetDecoder();
+                char[] chars = new char[Encoding.Default.GetMaxCharCount(convleng)];
                 while (length > 0)
                 {
                     r.Position = offset;
@@ -61,11 +64,11 @@ namespace DorriVik
                         {
                             bufferTemp2[i] = bufferTemp[i];
                         }
-                        buffer.Append(Encoding.Default.GetString(bufferTemp2));
+                        buffer.Append(chars, 0, decoder.GetChars(bufferTemp2, 0, result, chars, 0));
                     }
                     else
                     {
-                        buffer.Append(Encoding.Default.GetString(bufferTemp));
+                        buffer.Append(chars, 0, decoder.GetChars(bufferTemp, 0, result, chars, 0));
                     }
 
                     // Zeroes the buffer so bytes from one chunk do not carry into the next.
@@ -140,9 +143,9 @@ namespace DorriVik
 
         public static string GetFileSuffix(string path)
         {
-            // The result keeps the dot: "a\b.txt" gives ".txt". A path with no '.' throws from
-            // Substring.
+            // The result keeps the dot: "a\b.txt" gives ".txt". A path with no '.' gives "".
             int suffixIndex = path.LastIndexOf(".");
+            if (suffixIndex < 0) return "";
             return path.Substring(suffixIndex, path.Length - suffixIndex);
         }
 
@@ -151,9 +154,10 @@ namespace DorriVik
             if (File.Exists(path))
                 return Path.GetFileNameWithoutExtension(new FileInfo(path).Name);
             // For a path that does not exist, "C:\d\game.zip" gives "game". With no '\' the name
-            // starts at index 0.
+            // starts at index 0, and with no '.' after it the name runs to the end.
             int fileNameBeginIndex = path.LastIndexOf("\\");
             int fileNameEndIndex = path.LastIndexOf(".");
+            if (fileNameEndIndex <= fileNameBeginIndex) fileNameEndIndex = path.Length;
             return path.Substring(fileNameBeginIndex + 1, fileNameEndIndex - fileNameBeginIndex - 1);
         }
 

@@ -370,8 +370,8 @@ namespace DorriVik
                 String txt = "正在初始化.";
                 for (int i = 0; i < tmp_txt_time_count % 4; i++)
                 {
+                    txt += ".";
                 }
-                txt += ".";
                 speedLabel.Text = txt;
             }
 
@@ -779,7 +779,9 @@ namespace DorriVik
         /// </summary>
         public void StopTimeStamp()
         {
-            Mytimer.Change(-1, 1000);
+            // No timer exists yet when the download info itself could not be fetched.
+            if (Mytimer != null)
+                Mytimer.Change(-1, 1000);
 
         }
 
@@ -918,8 +920,8 @@ namespace DorriVik
                 {
                     if (!messageBoxShowing)
                     {
-                        var quit = System.Windows.Forms.MessageBox.Show("游戏内容正在拼命加载，稍后将自动进入游戏", "提示:", MessageBoxButtons.OK, MessageBoxIcon.Information);
                         messageBoxShowing = true;
+                        var quit = System.Windows.Forms.MessageBox.Show("游戏内容正在拼命加载，稍后将自动进入游戏", "提示:", MessageBoxButtons.OK, MessageBoxIcon.Information);
                         if (quit == DialogResult.OK)
                         {
                             messageBoxShowing = false;
@@ -1013,8 +1015,8 @@ namespace DorriVik
             {
                 if (!messageBoxShowing)
                 {
-                    var quit = System.Windows.Forms.MessageBox.Show("游戏内容正在拼命加载，稍后将自动进入游戏", "提示:", MessageBoxButtons.OK, MessageBoxIcon.Information);
                     messageBoxShowing = true;
+                    var quit = System.Windows.Forms.MessageBox.Show("游戏内容正在拼命加载，稍后将自动进入游戏", "提示:", MessageBoxButtons.OK, MessageBoxIcon.Information);
                     if (quit == DialogResult.OK)
                     {
                         messageBoxShowing = false;
@@ -1053,7 +1055,7 @@ namespace DorriVik
 
                 p.StartInfo.FileName = exePath;
                 p.StartInfo.Arguments = paramString.ToString();
-                LogMgr.Instance.write("大厅同意游戏请求新起连接，启动exe：" + exePath + "，新的参数是：" + paramString);
+                LogMgr.Instance.write("大厅同意游戏请求新起连接，启动exe：" + exePath + "，新的参数是：" + WebGameMsgHandler.HideAuthKey(paramString));
                 try
                 {
                     p.Start();
@@ -1073,7 +1075,7 @@ namespace DorriVik
             }
         }
 
-        private static string QuoteArgument(string value)
+        internal static string QuoteArgument(string value)
         {
             if (string.IsNullOrEmpty(value))
             {
@@ -1118,7 +1120,7 @@ namespace DorriVik
             {
                 foreach (var e in env)
                 {
-                    LogMgr.Instance.write("启动参数" + e);
+                    LogMgr.Instance.write("启动参数" + WebGameMsgHandler.HideAuthKey(e));
                     var ar = e.Replace("--", "").Split(new char[] { '=' });
                     if (ar.Length == 2)
                     {
@@ -1199,9 +1201,9 @@ namespace DorriVik
                 Microsoft.Win32.RegistryKey aKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(uninstallRegisterPath, true);
                 if(aKey == null)
                 {
-                    Microsoft.Win32.Registry.CurrentUser.CreateSubKey(uninstallRegisterPath);
+                    Microsoft.Win32.Registry.CurrentUser.CreateSubKey(uninstallRegisterPath).Close();
                 }
-                aKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(uninstallRegisterPath, true);
+                aKey = aKey ?? Microsoft.Win32.Registry.CurrentUser.OpenSubKey(uninstallRegisterPath, true);
                 var sTemp = aKey.GetValueNames();
                 if (sTemp != null && sTemp.Length != 0) {
                     foreach (string s in sTemp) {
@@ -1209,6 +1211,7 @@ namespace DorriVik
                         LogMgr.Instance.write("RegistryKey " + s + ":" + v);
                     }
                 }
+                aKey.Close();
             } catch (Exception e) {
                 LogMgr.Instance.write("initUninstallRegistryKey Error" + e.Message);
             }
@@ -1421,6 +1424,8 @@ namespace DorriVik
         void webBrowser1_Navigating(object sender, WebBrowserNavigatingEventArgs e)
         {
             LogMgr.Instance.write(string.Format("webBrowser1_Navigated  {0}",webBrowser1.Url));
+            // Only the launcher's own pages get the form as window.external.
+            webBrowser1.ObjectForScripting = e.Url.Host == "client.launcher.example" || e.Url.Host == "game.portal.example" ? this : null;
         }
 
         void LoginFormClosing(object sender, FormClosingEventArgs e)

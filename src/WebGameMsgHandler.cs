@@ -142,7 +142,7 @@ namespace DorriVik
 
         #region 公共函数
 
-        private static string HideAuthKey(string text)
+        internal static string HideAuthKey(string text)
         {
             if (string.IsNullOrEmpty(text)) return text;
             // Masks the value up to the next '&' or whitespace: "uid=5&auth_key=abc&x=1" becomes
@@ -167,7 +167,7 @@ namespace DorriVik
             }
 
             // Only args[0], the exe path, means the helper was started directly, so the process
-            // exits here with code 0.
+            // exits here with code 0. A parent handle without a pair list adds no pairs.
             if (args.Length < 2)
             {
                 LogMgr.Instance.write("不经过大厅启动，没有启动参数！");
@@ -185,7 +185,7 @@ namespace DorriVik
 
             string[] paramsArray;
 
-            foreach (var paramPair in args[2].Split('&'))
+            foreach (var paramPair in args.Length > 2 ? args[2].Split('&') : new string[0])
             {
                 LogMgr.Instance.write("解析参数: " + HideAuthKey(paramPair));
                 // Only the text before a second '=' is kept: "a=b=c" stores "b". A pair with no
@@ -287,14 +287,14 @@ namespace DorriVik
 
         public void StartGame_2144()
         {
-            // Builds "--key=value " for every table entry, hwndParent included, then ends with
-            // "--pos=<WebPos>". Hashtable enumeration order is not defined.
+            // Builds "--key=value " for every table entry, hwndParent included, each quoted as one
+            // argument, then ends with "--pos=<WebPos>". Hashtable enumeration order is not defined.
             System.Text.StringBuilder sb = new System.Text.StringBuilder();
 
             System.Collections.IDictionaryEnumerator enumerator = table.GetEnumerator();
             while (enumerator.MoveNext())
             {
-                sb.Append("--").Append(enumerator.Key.ToString()).Append("=").Append(enumerator.Value.ToString()).Append(" ");
+                sb.Append(Form1.QuoteArgument("--" + enumerator.Key.ToString() + "=" + enumerator.Value.ToString())).Append(" ");
             }
             sb.Append("--").Append("pos").Append("=").Append(ConfigMgr.Instance.WebPos);
             Process p = new Process();
@@ -304,7 +304,7 @@ namespace DorriVik
             string jyExePath = exePath.Substring(0, exePath.Length - 3) + "\\autopack\\win32\\k.exe";
             p.StartInfo.FileName = jyExePath;
             p.StartInfo.Arguments = sb.ToString();
-            LogMgr.Instance.write(string.Format("大厅同意游戏请求新起连接，启动exe：{0}，新的参数是：{1}", jyExePath, sb));
+            LogMgr.Instance.write(string.Format("大厅同意游戏请求新起连接，启动exe：{0}，新的参数是：{1}", jyExePath, HideAuthKey(sb.ToString())));
 
             try
             {

@@ -30,6 +30,7 @@ namespace DorriVik
 
     class WinMsgHelper
     {
+        private const int WM_COPYDATA = 0x004A;
 
         /// <summary>
         /// SendMessage blocks until the receiver returns, so the buffers can be freed straight
@@ -48,8 +49,9 @@ namespace DorriVik
         {
             //将要传送的数据打包到FCDATASTRUCT结构中
             FCDATASTRUCT FCDataStruct = new FCDATASTRUCT();
-            // The message number, wParam, and COPYDATASTRUCT.dwData all carry msgId. wParam is the
-            // sender's window handle.
+            // WM_COPYDATA has the system copy the cbData bytes at lpData into the receiver. msgId
+            // goes in FCDATASTRUCT.dwMsgID and COPYDATASTRUCT.dwData. wParam is the sender's window
+            // handle.
             FCDataStruct.dwMsgID = msgId;
             FCDataStruct.wszContent = buffer;
             // Counts characters, not bytes. A null buffer throws here, before any memory is
@@ -71,7 +73,7 @@ namespace DorriVik
             IntPtr ptrCOPYDATASTRUCT = Marshal.AllocHGlobal(Marshal.SizeOf(myCOPYDATASTRUCT));  //分配结构体内存
             Marshal.StructureToPtr(myCOPYDATASTRUCT, ptrCOPYDATASTRUCT, false);                 //将结构体拷到分配好的内存空间
 
-            int result = SendMessage((IntPtr)windi, (int)msgId, sender.Handle, ptrCOPYDATASTRUCT);
+            int result = SendMessage((IntPtr)windi, WM_COPYDATA, sender.Handle, ptrCOPYDATASTRUCT);
             // The callback receives the receiver's return value before the memory is released.
             if (callback != null) callback(result);
             Marshal.FreeHGlobal(ptrCOPYDATASTRUCT);

@@ -114,6 +114,7 @@ namespace DorriVik
         string exeName = dotNetDownloadUrl.Substring(startIndex + 1, dotNetDownloadUrl.Length - startIndex - 1);
         Process handle = Process.Start(savePath + exeName);
         handle.WaitForExit();
+        handle.Close();
         LogMgr.Instance.write("安装.Net运行库结束", true, false);
         ControlServerHelper.PostQQCheck(CSQQCheckSceneId.DownloadDotNetSuccess);
         form.DwonloadSuccess(ex.msg);

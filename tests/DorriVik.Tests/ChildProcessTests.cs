@@ -101,6 +101,17 @@ namespace DorriVik.Tests
                 string[] launch = TestEnv.WaitForFile(dir + "k-launches.txt").Trim().Split(' ');
                 Assert.Equal(new[] { "--auth_key=secret", "--hwndParent=4242", "--platform=wan", "--pos=200", "--uid=5" }, launch.OrderBy(a => a));
                 Assert.Matches("scene=ConnectSuccess&.*&clientType=2", host.Find("scene=ConnectSuccess"));
+                Assert.DoesNotContain("secret", TestEnv.Log(app));
+            }
+
+            // A parent window id without a pair list.
+            File.Delete(dir + "k-launches.txt");
+            using (FakeHost host = FakeHost.Serving(new Dictionary<string, byte[]>()))
+            using (Process child = TestEnv.Start(app + "DorriVik.Tests.exe", "4242", dir, host, "lobby"))
+            {
+                Assert.True(child.WaitForExit(30000));
+                Assert.Equal(0, child.ExitCode);
+                Assert.Equal("--hwndParent=4242 --pos=200", TestEnv.WaitForFile(dir + "k-launches.txt").Trim());
             }
 
             using (FakeHost host = FakeHost.Serving(new Dictionary<string, byte[]>()))

@@ -1,5 +1,6 @@
 using System.Collections;
 using System.IO;
+using System.Linq;
 using Xunit;
 
 namespace DorriVik.Tests
@@ -27,8 +28,15 @@ namespace DorriVik.Tests
         public void SetValueSurvivesANewStartEvenWhenTheFileGetsShorter()
         {
             TestEnv.Configure(TestEnv.AppBase, TestEnv.NewDir());
+            // Multibyte text longer than ReadFromFile's 1024-byte chunks.
+            string longName = string.Concat(Enumerable.Repeat("幻世契约", 120)) + ".7z";
+            ConfigMgr.Instance.SetValue(ConfigMgr.Instance.localGamePackageName, longName);
+            ConfigReset.Reset();
+            Assert.Equal(longName, ConfigMgr.Instance.GetValue(ConfigMgr.Instance.localGamePackageName));
+
             ConfigMgr.Instance.SetValue(ConfigMgr.Instance.localGamePackageName, "a.7z");
             ConfigMgr.Instance.SetValue(ConfigMgr.Instance.SecondDownloadPathKey, "");
+            Assert.Equal(1, File.ReadAllText(Path.Combine(TestEnv.AppBase, "configInfo.txt")).Count(c => c == '}'));
 
             ConfigReset.Reset();
             ConfigMgr config = ConfigMgr.Instance;

@@ -100,7 +100,7 @@ namespace DorriVik.Tests
         }
 
         [Fact]
-        public void ABrokenArchiveReportsUnzipFailure()
+        public void AFailedDownloadAndABrokenArchiveAreReported()
         {
             string dir = TestEnv.NewDir();
             TestEnv.Configure(TestEnv.AppBase, dir);
@@ -119,6 +119,10 @@ namespace DorriVik.Tests
                 Assert.True(TestEnv.PumpUntil(() => host.Scenes().Contains("UnzipFileFail")));
                 Assert.Contains("解压失败的回调！！！" + dir + "hsqy.7z", TestEnv.Log());
                 Assert.False(File.Exists(dir + "DelFileRecord.ini"));
+
+                // DownloadMgr's last failure, before any package download started.
+                form.DownloadFauilre("x");
+                Assert.Contains("下载失败的回调！！x", TestEnv.Log());
             }
         }
     }
