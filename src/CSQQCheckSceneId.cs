@@ -1,8 +1,9 @@
 namespace DorriVik
 {
     /// <summary>
-    /// The events reported to the control server. Form1.SetDownloadProgressValue casts 6 + i and
-    /// 18 + i for the 10% to 90% marks of the package's and the .NET runtime's downloads.
+    /// The events reported to the control server. Form1.SetDownloadProgressValue adds i to
+    /// DownloadProgress10 and DownloadDotNetProgress10 for the 10% to 90% marks of the package's
+    /// and the .NET runtime's downloads.
     /// </summary>
     public enum CSQQCheckSceneId
     {

@@ -320,11 +320,11 @@ namespace DorriVik
                     }
                     if (dotNet)
                     {
-                        ControlServerHelper.PostQQCheck((CSQQCheckSceneId)(18+i), (int)sec);
+                        ControlServerHelper.PostQQCheck(CSQQCheckSceneId.DownloadDotNetProgress10 + i, (int)sec);
                     }
                     else
                     {
-                        ControlServerHelper.PostQQCheck((CSQQCheckSceneId)(6+i), (int)sec);
+                        ControlServerHelper.PostQQCheck(CSQQCheckSceneId.DownloadProgress10 + i, (int)sec);
                     }
                     if (dotNet)
                     {
@@ -1051,7 +1051,7 @@ namespace DorriVik
                 var paramString = QuoteArgument("--loginMsg=" + srcUrl) + " " + suffixURL;
                 Process p = new Process();
                 string srcFilePath = string.Format("{0}{1}", ConfigMgr.Instance.GetDowloadSavePath(), ConfigMgr.Instance.GetPackageName());
-                string exePath = srcFilePath.Substring(0, srcFilePath.Length - 3) + "\\autopack\\win32\\k.exe";
+                string exePath = srcFilePath.Substring(0, srcFilePath.Length - 3) + ConfigMgr.exeSubPath;
 
                 p.StartInfo.FileName = exePath;
                 p.StartInfo.Arguments = paramString.ToString();

@@ -301,7 +301,7 @@ namespace DorriVik
             string exePath = string.Format("{0}{1}", ConfigMgr.Instance.GetDowloadSavePath(), ConfigMgr.Instance.GetPackageName());
             // Drops the last three characters of save path plus package name and appends the fixed
             // exe path. "D:\dl\pkgabc" becomes "D:\dl\pkg\autopack\win32\k.exe".
-            string jyExePath = exePath.Substring(0, exePath.Length - 3) + "\\autopack\\win32\\k.exe";
+            string jyExePath = exePath.Substring(0, exePath.Length - 3) + ConfigMgr.exeSubPath;
             p.StartInfo.FileName = jyExePath;
             p.StartInfo.Arguments = sb.ToString();
             LogMgr.Instance.write(string.Format("大厅同意游戏请求新起连接，启动exe：{0}，新的参数是：{1}", jyExePath, HideAuthKey(sb.ToString())));
