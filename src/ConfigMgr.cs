@@ -283,7 +283,7 @@ namespace DorriVik
             }
             catch (Exception e)
             {
-                LogMgr.Instance.write("on checkDiskDReady: "+e.Message.ToString());
+                LogMgr.Instance.write("on checkDiskDReady: "+e.Message);
             }
 
             return Directory.Exists(FirstDownloadPath);
@@ -551,8 +551,7 @@ namespace DorriVik
         {
      
             // Only the exact string "True" counts. An absent "Must" means no forced update.
-            bool index = (this.downloadInfo.ContainsKey(this.mustUpdate)) && (this.downloadInfo[this.mustUpdate] == "True");
-            return index;
+            return (this.downloadInfo.ContainsKey(this.mustUpdate)) && (this.downloadInfo[this.mustUpdate] == "True");
         }
 
         /// <summary>

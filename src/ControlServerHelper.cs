@@ -26,8 +26,7 @@ namespace DorriVik
 		/// </summary>
 		static string HttpGetImpl(string url)
         {
-			string ret = GetHttpRequest ().HttpGetRequest (url);
-            return ret;
+			return GetHttpRequest ().HttpGetRequest (url);
 		}
 
         private static string mHost = "http://control-server.example:8086/XControl/";
@@ -121,8 +120,8 @@ namespace DorriVik
 		public static void PostQQCheck(CSQQCheckSceneId sceneId, int? timeCost = null) 
         {
             // 获取scene的文本
-            System.ComponentModel.DescriptionAttribute[] des = (System.ComponentModel.DescriptionAttribute[])((CSQQCheckSceneId)sceneId)
-                .GetType().GetField(((CSQQCheckSceneId)sceneId).ToString())
+            System.ComponentModel.DescriptionAttribute[] des = (System.ComponentModel.DescriptionAttribute[])sceneId
+                .GetType().GetField(sceneId.ToString())
                  .GetCustomAttributes(typeof(System.ComponentModel.DescriptionAttribute), false);
             string scene = des.Length > 0 ? des[0].Description : sceneId.ToString();
 

@@ -964,7 +964,7 @@ namespace DorriVik
                 for (int i = 0; i < arg.Length; i++)
                 {
                     string[] argf = arg[i].Split(new char[] { '=' });
-                    string key = argf[0].ToString();
+                    string key = argf[0];
                     if (key.StartsWith("qid"))
                     {
                         key = "uid";
@@ -977,7 +977,7 @@ namespace DorriVik
                     {
                         key = "is_adult";
                     }
-                    paramString.Append(QuoteArgument(key + ":" + argf[1].ToString())).Append(" ");
+                    paramString.Append(QuoteArgument(key + ":" + argf[1])).Append(" ");
                 }
                 Process p = new Process();
                 string srcFilePath = string.Format("{0}{1}", ConfigMgr.Instance.GetDowloadSavePath(), ConfigMgr.Instance.GetPackageName());
@@ -1054,7 +1054,7 @@ namespace DorriVik
                 string exePath = srcFilePath.Substring(0, srcFilePath.Length - 3) + ConfigMgr.exeSubPath;
 
                 p.StartInfo.FileName = exePath;
-                p.StartInfo.Arguments = paramString.ToString();
+                p.StartInfo.Arguments = paramString;
                 LogMgr.Instance.write("大厅同意游戏请求新起连接，启动exe：" + exePath + "，新的参数是：" + WebGameMsgHandler.HideAuthKey(paramString));
                 try
                 {
