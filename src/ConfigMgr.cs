@@ -90,11 +90,11 @@ namespace DorriVik
                 Application.Exit();
                 return;
             }
-            string text1 = FileOperateTools.ReadFromFile(configPath);
-            configDic = MiniJSON.JsonDecode(text1) as Hashtable;
+            string configText = FileOperateTools.ReadFromFile(configPath);
+            configDic = MiniJSON.JsonDecode(configText) as Hashtable;
             if (configDic == null || configDic.Count == 0)
             {
-                MessageBox.Show(new Form() { TopMost = true }, "解析配置文件失败！文件内容：" + text1);
+                MessageBox.Show(new Form() { TopMost = true }, "解析配置文件失败！文件内容：" + configText);
                 Application.Exit();
                 return;
             }
@@ -107,9 +107,9 @@ namespace DorriVik
             }
             this.SetValue(this.SecondDownloadPathKey, ConfigMgr.SecondDownloadPath);
 
-            foreach (object obj in configDic.Keys)
+            foreach (object key in configDic.Keys)
             {
-                LogMgr.Instance.write(string.Format("从配置文件读取的数据是：key = {0}， value = {1}", obj, configDic[obj]));
+                LogMgr.Instance.write(string.Format("从配置文件读取的数据是：key = {0}， value = {1}", key, configDic[key]));
             }
 
 
@@ -118,12 +118,12 @@ namespace DorriVik
             string gameConfigPath = string.Format("{0}config.txt", GetDowloadSavePath());
             if (File.Exists(gameConfigPath))
             {
-                string text2 = FileOperateTools.ReadFromFile(gameConfigPath);
+                string gameConfigText = FileOperateTools.ReadFromFile(gameConfigPath);
                 try
                 {
                     // A parse that returns a non-Hashtable leaves gameConfigDic null. Every
                     // accessor below replaces a null table with an empty one.
-                    gameConfigDic = MiniJSON.JsonDecode(text2) as Hashtable;
+                    gameConfigDic = MiniJSON.JsonDecode(gameConfigText) as Hashtable;
                 }
 
                 catch (System.Exception e)
@@ -174,8 +174,8 @@ namespace DorriVik
                 LogMgr.Instance.write("更新配置文件成功，key：" + key + "，value：" + value);
                 configDic[key] = value;
 
-                string text1 = MiniJSON.JsonEncode(configDic);
-                FileOperateTools.WriteInFile(text1, configPath);
+                string json = MiniJSON.JsonEncode(configDic);
+                FileOperateTools.WriteInFile(json, configPath);
             }
             else
             {
@@ -222,10 +222,10 @@ namespace DorriVik
         /// </summary>
         private bool GetHasFileInLocal()
         {
-            string text = string.Format("{0}{1}", this.GetDowloadSavePath(), this.GetPackageName());
-            if (!File.Exists(text))
+            string packagePath = string.Format("{0}{1}", this.GetDowloadSavePath(), this.GetPackageName());
+            if (!File.Exists(packagePath))
             {   //压缩包不存在则检查有无解压的包
-                string exePath = text.Substring(0, text.Length - 3) + ConfigMgr.exeSubPath;
+                string exePath = packagePath.Substring(0, packagePath.Length - 3) + ConfigMgr.exeSubPath;
                 bool unpackExists = File.Exists(exePath);
                 string log = unpackExists ? "没有压缩包，解压的 " + exePath + " 文件存在" : "没有压缩包，解压的 " + exePath + " 文件也不存在";
                 LogMgr.Instance.write(log);
@@ -233,7 +233,7 @@ namespace DorriVik
             }
             else
             {
-                LogMgr.Instance.write("压缩包 " + text + " 文件存在，没有解压");
+                LogMgr.Instance.write("压缩包 " + packagePath + " 文件存在，没有解压");
                 return true;
             }
         }
@@ -245,28 +245,28 @@ namespace DorriVik
         /// </summary>
         public bool GetNeedUNZIP()
         {
-            string text = string.Format("{0}{1}", this.GetDowloadSavePath(), this.GetPackageName());
-            string text2 = text.Substring(0, text.Length - 3) + ConfigMgr.exeSubPath;
-            if (!File.Exists(text2))
+            string packagePath = string.Format("{0}{1}", this.GetDowloadSavePath(), this.GetPackageName());
+            string exePath = packagePath.Substring(0, packagePath.Length - 3) + ConfigMgr.exeSubPath;
+            if (!File.Exists(exePath))
             {
-                LogMgr.Instance.write(text2 + " 文件不存在，需要重新解压");
+                LogMgr.Instance.write(exePath + " 文件不存在，需要重新解压");
                 return true;
             }
-            if (File.Exists(text))
+            if (File.Exists(packagePath))
             {
 
-                LogMgr.Instance.write("压缩包 " + text + " 文件存在，同时解压文件存在。删除解压文件，重新解压！");
-                string text1 = text.Substring(0, text.Length - 3);
-                bool succ = FileOperateTools.DeletDirectory(text1);
+                LogMgr.Instance.write("压缩包 " + packagePath + " 文件存在，同时解压文件存在。删除解压文件，重新解压！");
+                string unpackPath = packagePath.Substring(0, packagePath.Length - 3);
+                bool succ = FileOperateTools.DeletDirectory(unpackPath);
                 if (!succ)
                 {
-                    int num = new Random().Next();
-                    string text3 = text1 + "_" + num.ToString();
-                    succ = FileOperateTools.ReNameDirectory(text1, text3);
+                    int rand = new Random().Next();
+                    string renamedPath = unpackPath + "_" + rand.ToString();
+                    succ = FileOperateTools.ReNameDirectory(unpackPath, renamedPath);
                 }
                 return succ;
             }
-            LogMgr.Instance.write(text2 +" 文件存在，不用重解压，直接启动游戏！！");
+            LogMgr.Instance.write(exePath +" 文件存在，不用重解压，直接启动游戏！！");
             return false;
         }
 
@@ -434,9 +434,9 @@ namespace DorriVik
                 gameConfigDic.Add(key, value);
             }
 
-            string text1 = MiniJSON.JsonEncode(gameConfigDic);
-            string text2 = string.Format("{0}config.txt",this.GetDowloadSavePath());
-            FileOperateTools.WriteInFile(text1, text2);
+            string json = MiniJSON.JsonEncode(gameConfigDic);
+            string gameConfigPath = string.Format("{0}config.txt",this.GetDowloadSavePath());
+            FileOperateTools.WriteInFile(json, gameConfigPath);
         }
 
         /// <summary>
@@ -463,12 +463,12 @@ namespace DorriVik
             }
             else
             {
-                string text1 = FileOperateTools.ReadFromFile(this.downloadConfigPath);
-                IDictionary dictionary = MiniJSON.JsonDecode(text1) as Hashtable;
+                string configText = FileOperateTools.ReadFromFile(this.downloadConfigPath);
+                IDictionary dictionary = MiniJSON.JsonDecode(configText) as Hashtable;
                 if (dictionary == null || dictionary.Count == 0)
                 {
-                    LogMgr.Instance.write("解析从云端下载下载配置文件失败！文件内容：" + text1);
-                    MessageBox.Show(new Form() { TopMost = true }, "解析从云端下载下载配置文件失败！文件内容：" + text1);
+                    LogMgr.Instance.write("解析从云端下载下载配置文件失败！文件内容：" + configText);
+                    MessageBox.Show(new Form() { TopMost = true }, "解析从云端下载下载配置文件失败！文件内容：" + configText);
                     Application.Exit();
 
                 }
@@ -532,19 +532,19 @@ namespace DorriVik
         /// </summary>
         public bool GetIsWhiteList()
         {
-            string text = this.GetValue(this.intranetDonwloadUrl);
-            if (string.IsNullOrEmpty(text))
+            string intranetUrl = this.GetValue(this.intranetDonwloadUrl);
+            if (string.IsNullOrEmpty(intranetUrl))
             {
                 return false;
             }
-            int num1 = text.LastIndexOf("-");
-            int num2 = text.LastIndexOf(".");
-            if (num1 < 0 || num2 < 0 || num2 - num1 - 1 <= 0)
+            int dashIndex = intranetUrl.LastIndexOf("-");
+            int dotIndex = intranetUrl.LastIndexOf(".");
+            if (dashIndex < 0 || dotIndex < 0 || dotIndex - dashIndex - 1 <= 0)
             {
                 return false;
             }
-            string text2 = text.Substring(num1 + 1, num2 - num1 - 1);
-            return this.GetValue(this.isWhiteList) == text2;
+            string whiteListId = intranetUrl.Substring(dashIndex + 1, dotIndex - dashIndex - 1);
+            return this.GetValue(this.isWhiteList) == whiteListId;
         }
 
         public bool GetIsMustUpdate()
@@ -561,10 +561,10 @@ namespace DorriVik
         {
             if (this.downloadInfo.ContainsKey(this.serverMD5))
             {
-                bool flag = this.GetSecondLocalMD5() == this.downloadInfo[this.serverMD5];
-                string text = flag ? "MD5对比相同，不需要下载！" : "MD5对比不同，需要重新下载！";
-                LogMgr.Instance.write(text);
-                return flag;
+                bool md5Same = this.GetSecondLocalMD5() == this.downloadInfo[this.serverMD5];
+                string log = md5Same ? "MD5对比相同，不需要下载！" : "MD5对比不同，需要重新下载！";
+                LogMgr.Instance.write(log);
+                return md5Same;
             }
             LogMgr.Instance.write("获取云端MD5失败，需要下载！");
             return false;

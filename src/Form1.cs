@@ -900,12 +900,12 @@ namespace DorriVik
             if (webBrowser1.Url.ToString().StartsWith("http://game.portal.example/game_login.php"))
             {
                 LogMgr.Instance.write("Geting the Login Arg ");
-                HtmlElement dxlement = webBrowser1.Document.GetElementById("gameinfo");
+                HtmlElement gameinfoElement = webBrowser1.Document.GetElementById("gameinfo");
                 
-                string ret = dxlement.GetAttribute("src");
+                string ret = gameinfoElement.GetAttribute("src");
 
-                dxlement.SetAttribute("width", "0%");
-                dxlement.SetAttribute("height", "0%");
+                gameinfoElement.SetAttribute("width", "0%");
+                gameinfoElement.SetAttribute("height", "0%");
                 LogMgr.Instance.write("gameinfo.src =" + ret + " ");
                 webBrowser1.Enabled = false;
                 webBrowser1.Visible = false;
