@@ -29,7 +29,6 @@ namespace DorriVik
                 int convleng = bufferTemp.Length;
                 int result = 0;
                 int offset = 0;
-                bool lastTime = false;
                 // The decoder keeps a character's bytes that a chunk boundary splits for the next
                 // chunk.
                 Decoder decoder = Encoding.Default.GetDecoder();
@@ -37,11 +36,8 @@ namespace DorriVik
                 while (length > 0)
                 {
                     r.Position = offset;
-                    // The final partial chunk is copied into an exact-size array, so only the
-                    // bytes read are decoded.
                     if (length < convleng)
                     {
-                        lastTime = true;
                         result = r.Read(bufferTemp, 0, Convert.ToInt32(length));
                     }
                     else
@@ -57,19 +53,7 @@ namespace DorriVik
                     offset += result;
                     length -= result;
 
-                    if (lastTime)
-                    {
-                        byte[] bufferTemp2 = new byte[result];
-                        for (int i = 0; i < result; i++)
-                        {
-                            bufferTemp2[i] = bufferTemp[i];
-                        }
-                        buffer.Append(chars, 0, decoder.GetChars(bufferTemp2, 0, result, chars, 0));
-                    }
-                    else
-                    {
-                        buffer.Append(chars, 0, decoder.GetChars(bufferTemp, 0, result, chars, 0));
-                    }
+                    buffer.Append(chars, 0, decoder.GetChars(bufferTemp, 0, result, chars, 0));
 
                     // Zeroes the buffer so bytes from one chunk do not carry into the next.
                     Array.Clear(bufferTemp, 0, 1024);
